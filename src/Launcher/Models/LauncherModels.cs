@@ -99,6 +99,13 @@ public sealed record UpdateProgress(
         : 0;
 }
 
+public sealed record PreparedLauncherUpdate(
+    string SourcePath,
+    string TargetPath,
+    string UpdaterPath,
+    string Sha256,
+    string Version);
+
 public sealed record LauncherUpdateProgress(long CompletedBytes, long TotalBytes)
 {
     /// <summary>

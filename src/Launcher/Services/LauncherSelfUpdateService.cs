@@ -149,8 +149,12 @@ public sealed class LauncherSelfUpdateService : IDisposable
         await using Stream resource = Assembly.GetExecutingAssembly()
             .GetManifestResourceStream("ObleLor.Launcher.Updater")
             ?? throw new InvalidOperationException("Модуль обновления лаунчера не найден.");
-        string updaterPath = Path.Combine(Path.GetTempPath(),
-            $"ObleLor.LauncherUpdater-{Environment.ProcessId}-{Random.Shared.NextInt64():X}.exe");
+        // App.CleanupUpdaterCacheAsync deletes ObleLor.Updater-*.exe from this folder at the next start.
+        string updaterDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "ObleLor", "Launcher", "Updater");
+        Directory.CreateDirectory(updaterDirectory);
+        string updaterPath = Path.Combine(updaterDirectory,
+            $"ObleLor.Updater-{Environment.ProcessId}-{Random.Shared.NextInt64():X}.exe");
         await using FileStream updater = new(updaterPath, FileMode.CreateNew,
             FileAccess.Write, FileShare.None, 256 * 1024, FileOptions.Asynchronous);
         await resource.CopyToAsync(updater, cancellationToken);

@@ -1,5 +1,6 @@
 using System.Buffers;
 using System.IO;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
