@@ -61,9 +61,10 @@ internal static class Program
         }
         File.Delete(source);
 
+        target = Path.GetFullPath(target);
         Process.Start(new ProcessStartInfo(target)
         {
-            WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(target)),
+            WorkingDirectory = Path.GetDirectoryName(target),
             UseShellExecute = false,
         });
         return 0;

@@ -170,24 +170,28 @@ public static class PortalServer
     }
 
     /// <summary>
-    /// A self-signed certificate for 127.0.0.1 and localhost, valid for a day, added to the current
-    /// user's root store so that HttpClient on this machine trusts it; expired ones are removed.
+    /// A self-signed certificate for 127.0.0.1 and localhost, kept with its key in the current
+    /// user's root store so that HttpClient on this machine trusts it, and used again until it
+    /// nears its end. Each has a subject of its own, so that a chain never picks a wrong one.
     /// </summary>
     private static X509Certificate2 CreateTrustedCertificate()
     {
+        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        var ours = store.Certificates.Where(certificate => certificate.Subject.StartsWith(CertificateSubject)).ToList();
+        foreach (var old in ours.Where(certificate => certificate.NotAfter < DateTime.Now.AddDays(1)))
+            store.Remove(old);
+        var kept = ours.FirstOrDefault(certificate => certificate.NotAfter >= DateTime.Now.AddDays(1) && certificate.HasPrivateKey);
+        if (kept is not null) return kept;
+
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest(CertificateSubject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var request = new CertificateRequest($"{CertificateSubject} {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         names.AddDnsName("localhost");
         request.CertificateExtensions.Add(names.Build());
-        var certificate = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(1));
-
-        using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
-        store.Open(OpenFlags.ReadWrite);
-        foreach (var old in store.Certificates.Where(old => old.Subject == CertificateSubject && old.NotAfter < DateTime.Now))
-            store.Remove(old);
-        store.Add(new X509Certificate2(certificate.Export(X509ContentType.Cert)));
-        return certificate;
+        var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddMinutes(-5), DateTimeOffset.UtcNow.AddDays(30));
+        store.Add(created);
+        return created;
     }
 }
