@@ -39,8 +39,9 @@ public partial class AccountManagerWindow : Window
 
     private async void SaveButton_Click(object sender, RoutedEventArgs e)
     {
-        // With nothing selected, as after "Новый", saving creates a new account.
-        var account = AccountsList.SelectedItem as LauncherAccount ?? new LauncherAccount();
+        // With nothing selected, as after "Новый", saving creates a new account with an Id of its
+        // own, so that selecting it does not select another.
+        var account = AccountsList.SelectedItem as LauncherAccount ?? new LauncherAccount { Id = Guid.NewGuid().ToString("N") };
         if (!TryReadFields(account))
             return;
 
