@@ -152,6 +152,12 @@ public sealed class TorrentManager : IDisposable
             }
 
             State = TorrentState.Downloading;
+            // Empty files are in no piece, so they are only created.
+            foreach (var path in _torrent.Files.Where(file => file.Length == 0).Select(LocalPath).Where(path => !File.Exists(path)))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+                File.Create(path).Dispose();
+            }
             if (missing.Count > 0 && _torrent.HttpSeeds.Count == 0)
                 throw new InvalidDataException("The torrent has no web seed to download from, and this client has no peers.");
             var clock = Stopwatch.StartNew();
@@ -194,7 +200,7 @@ public sealed class TorrentManager : IDisposable
         var end = Math.Min(start + _torrent.PieceLength, _torrent.Size);
         length = (int)(end - start);
         return _torrent.Files
-            .Where(file => file.Offset < end && file.Offset + file.Length > start)
+            .Where(file => file.Length > 0 && file.Offset < end && file.Offset + file.Length > start)
             .Select(file =>
             {
                 var from = Math.Max(start, file.Offset);

@@ -11,14 +11,14 @@ public class TorrentUpdateServiceTests
     private static readonly byte[] Archive = RandomNumberGenerator.GetBytes(40_000);
 
     /// <summary>
-    /// A client of three files: one spans several 16 KiB pieces, one is in a subfolder.
+    /// A client of three files: one spans several 16 KiB pieces, one is in a subfolder, one is empty.
     /// </summary>
     private static async Task<TestPortal> StartPortalAsync(string? privateKeyPem = null)
     {
         var portal = new TestPortal();
         portal.Write("content/Wow.exe", RandomNumberGenerator.GetBytes(20_000));
         portal.Write("content/Data/common.MPQ", Archive);
-        portal.Write("content/Login.dll", "login");
+        portal.Write("content/Login.dll", []);
         portal.Write("release.json", """{"releaseId":"r2","gameVersion":"3.3.5a (12340)","deletePaths":["Data/old.MPQ"]}""");
         return await portal.StartAsync(privateKeyPem);
     }
