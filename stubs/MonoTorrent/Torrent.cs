@@ -32,9 +32,8 @@ public sealed class Torrent
     {
         // The top-level dictionary is walked by hand so that the info dictionary's raw bytes,
         // which the v1 info hash is taken over, are known.
-        var reader = new BEncodedReader(data);
-        if (reader.Peek() != (byte)'d') throw new FormatException("A torrent file is a bencoded dictionary.");
-        reader = new BEncodedReader(data, 1);
+        if (data is not [(byte)'d', ..]) throw new FormatException("A torrent file is a bencoded dictionary.");
+        var reader = new BEncodedReader(data, 1);
         Dictionary<string, object>? info = null;
         byte[] infoHash = [];
         var seeds = new List<string>();
@@ -55,7 +54,7 @@ public sealed class Torrent
         }
         if (info is null) throw new FormatException("The torrent file has no info dictionary.");
 
-        var name = Text(info, "name");
+        var name = Encoding.UTF8.GetString((byte[])info["name"]);
         var files = new List<TorrentFile>();
         long offset = 0;
         var multiFile = info.TryGetValue("files", out var list);
@@ -65,8 +64,6 @@ public sealed class Torrent
             {
                 var file = (Dictionary<string, object>)entry;
                 var path = string.Join('/', ((List<object>)file["path"]).Cast<byte[]>().Select(Encoding.UTF8.GetString));
-                if (path.Split('/').Any(part => part is "" or "." or ".."))
-                    throw new FormatException("A file path of the torrent leaves its folder.");
                 files.Add(new TorrentFile(path, (long)file["length"], offset));
                 offset += (long)file["length"];
             }
@@ -74,27 +71,19 @@ public sealed class Torrent
         else
         {
             files.Add(new TorrentFile(name, (long)info["length"], 0));
-            offset = (long)info["length"];
         }
 
-        var pieces = (byte[])info["pieces"];
-        var pieceLength = (long)info["piece length"];
-        if (pieceLength <= 0 || pieces.Length % 20 != 0 || pieces.Length / 20 != (offset + pieceLength - 1) / pieceLength)
-            throw new FormatException("The torrent's pieces do not cover its files.");
         return new Torrent
         {
             Name = name,
             Files = files,
             InfoHashes = new InfoHashes(new InfoHash(infoHash)),
             HttpSeeds = seeds,
-            PieceLength = (int)pieceLength,
-            PieceHashes = pieces,
+            PieceLength = (int)(long)info["piece length"],
+            PieceHashes = (byte[])info["pieces"],
             IsMultiFile = multiFile,
         };
     }
-
-    private static string Text(Dictionary<string, object> dictionary, string key) =>
-        Encoding.UTF8.GetString((byte[])dictionary[key]);
 }
 
 public sealed record InfoHashes(InfoHash V1OrV2);
