@@ -18,7 +18,7 @@ public sealed class LauncherApiClient : IDisposable
     /// <summary>
     /// Also used by TorrentUpdateService for the torrent file, so it carries the same user agent.
     /// </summary>
-    public HttpClient Http { get; } = new() { Timeout = TimeSpan.FromSeconds(30) };
+    public HttpClient Http { get; } = new();
 
     public LauncherApiClient()
     {
