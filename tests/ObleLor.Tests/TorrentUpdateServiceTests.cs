@@ -23,6 +23,15 @@ public class TorrentUpdateServiceTests
         return await portal.StartAsync(privateKeyPem);
     }
 
+    private static async Task<(string Game, ObleLor.Shared.TorrentReleasePayload Release)> InstallAsync(
+        TestPortal portal, TorrentUpdateService service, bool seedAfterDownload)
+    {
+        var game = Directory.CreateTempSubdirectory().FullName;
+        var release = await service.LoadReleaseAsync(portal.Url + "/launcher/launcher.json", CancellationToken.None);
+        await service.UpdateAsync(game, release, false, seedAfterDownload, new ListProgress<UpdateProgress>(), CancellationToken.None);
+        return (game, release);
+    }
+
     private static void AssertInstalled(TestPortal portal, string gamePath)
     {
         foreach (var file in new[] { "Wow.exe", "Data/common.MPQ", "Login.dll" })
@@ -52,10 +61,8 @@ public class TorrentUpdateServiceTests
     public async Task FullVerifyRepairsADamagedFile()
     {
         await using var portal = await StartPortalAsync();
-        var game = Directory.CreateTempSubdirectory().FullName;
         await using var service = new TorrentUpdateService(new LauncherApiClient());
-        var release = await service.LoadReleaseAsync(portal.Url + "/launcher/launcher.json", CancellationToken.None);
-        await service.UpdateAsync(game, release, false, false, new ListProgress<UpdateProgress>(), CancellationToken.None);
+        var (game, release) = await InstallAsync(portal, service, seedAfterDownload: false);
 
         var archive = Path.Combine(game, "Data", "common.MPQ");
         File.WriteAllBytes(archive, [.. Archive[..30_000], .. new byte[10_000]]);
@@ -87,10 +94,8 @@ public class TorrentUpdateServiceTests
     public async Task SeedingStopsAndStartsAgainAfterTheDownload()
     {
         await using var portal = await StartPortalAsync();
-        var game = Directory.CreateTempSubdirectory().FullName;
         await using var service = new TorrentUpdateService(new LauncherApiClient());
-        var release = await service.LoadReleaseAsync(portal.Url + "/launcher/launcher.json", CancellationToken.None);
-        await service.UpdateAsync(game, release, false, true, new ListProgress<UpdateProgress>(), CancellationToken.None);
+        await InstallAsync(portal, service, seedAfterDownload: true);
         var manager = (TorrentManager)typeof(TorrentUpdateService).GetField("_manager", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(service)!;
         Assert.Equal(TorrentState.Seeding, manager.State);
 
