@@ -41,4 +41,23 @@ public class AccountVaultServiceTests
         }
         finally { File.Delete(service.VaultPath); }
     }
+
+    [Fact]
+    public async Task VaultDoesNotOpenWithoutThisUsersKey()
+    {
+        var service = new AccountVaultService();
+        string keptKey = service.KeyPath + ".kept";
+        try
+        {
+            await service.SaveAsync(new AccountVault { Accounts = [new() { Id = "a", Login = "first", Password = "one" }] });
+            File.Move(service.KeyPath, keptKey);
+
+            await Assert.ThrowsAsync<InvalidDataException>(service.LoadAsync);
+        }
+        finally
+        {
+            File.Delete(service.VaultPath);
+            if (File.Exists(keptKey)) File.Move(keptKey, service.KeyPath, overwrite: true);
+        }
+    }
 }

@@ -9,10 +9,17 @@ namespace ObleLor.Launcher.Services;
 public sealed class AccountVaultService
 {
     private static readonly byte[] Magic = "PWACCT01"u8.ToArray();
-    private static readonly byte[] Key = SHA256.HashData(Encoding.UTF8.GetBytes("ObleLor Launcher account vault 3.3.5a build 12340"));
+    // Vaults saved before each user had a key of their own were encrypted with this one: they are
+    // read with it once and saved again with the user's key.
+    private static readonly byte[] LegacyKey = SHA256.HashData(Encoding.UTF8.GetBytes("ObleLor Launcher account vault 3.3.5a build 12340"));
     private static readonly JsonSerializerOptions JsonOptions = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
     public string VaultPath { get; } = Path.Combine(AppContext.BaseDirectory, "ObleLor.accounts.dat");
+
+    // A random key of this user's, kept in the profile and not beside the launcher, so that the
+    // accounts file alone opens nothing.
+    public string KeyPath { get; } = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ObleLor", "Launcher", "accounts.key");
 
     public async Task<AccountVault> LoadAsync()
     {
@@ -28,9 +35,26 @@ public sealed class AccountVaultService
         byte[] plaintext = new byte[encrypted.Length];
         try
         {
-            using var gcm = new AesGcm(Key, tagSizeInBytes: 16);
-            gcm.Decrypt(nonce, encrypted, tag, plaintext, Magic);
-            return JsonSerializer.Deserialize<AccountVault>(plaintext, JsonOptions) ?? new AccountVault();
+            using var gcm = new AesGcm(await GetKeyAsync(), tagSizeInBytes: 16);
+            bool legacy = false;
+            try
+            {
+                gcm.Decrypt(nonce, encrypted, tag, plaintext, Magic);
+            }
+            catch (CryptographicException)
+            {
+                using var legacyGcm = new AesGcm(LegacyKey, tagSizeInBytes: 16);
+                legacyGcm.Decrypt(nonce, encrypted, tag, plaintext, Magic);
+                legacy = true;
+            }
+            var vault = JsonSerializer.Deserialize<AccountVault>(plaintext, JsonOptions) ?? new AccountVault();
+            // Where the launcher's folder can't be written, the vault is saved with the new key later.
+            if (legacy)
+            {
+                try { await SaveAsync(vault); }
+                catch (IOException) { }
+            }
+            return vault;
         }
         catch (CryptographicException ex)
         {
@@ -51,7 +75,7 @@ public sealed class AccountVaultService
 
         try
         {
-            using var gcm = new AesGcm(Key, tagSizeInBytes: 16);
+            using var gcm = new AesGcm(await GetKeyAsync(), tagSizeInBytes: 16);
             gcm.Encrypt(nonce, plaintext, encrypted, tag, Magic);
 
             byte[] envelope = new byte[Magic.Length + nonce.Length + tag.Length + encrypted.Length];
@@ -73,5 +97,16 @@ public sealed class AccountVaultService
             CryptographicOperations.ZeroMemory(plaintext);
             CryptographicOperations.ZeroMemory(encrypted);
         }
+    }
+
+    private async Task<byte[]> GetKeyAsync()
+    {
+        if (File.Exists(KeyPath))
+            return await File.ReadAllBytesAsync(KeyPath);
+
+        byte[] key = RandomNumberGenerator.GetBytes(32);
+        Directory.CreateDirectory(Path.GetDirectoryName(KeyPath)!);
+        await File.WriteAllBytesAsync(KeyPath, key);
+        return key;
     }
 }
