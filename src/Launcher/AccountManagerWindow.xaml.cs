@@ -1,8 +1,6 @@
 using ObleLor.Launcher.Models;
 using ObleLor.Launcher.Services;
 using System.Windows;
-using System.Windows.Threading;
-using WpfApplication = System.Windows.Application;
 
 namespace ObleLor.Launcher;
 

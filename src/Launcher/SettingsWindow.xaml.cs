@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using WpfButton = System.Windows.Controls.Button;
 using MessageBox = System.Windows.MessageBox;
 
 namespace ObleLor.Launcher;
